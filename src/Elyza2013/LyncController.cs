@@ -92,7 +92,7 @@ namespace Elyza2013
                 {
                     SetupLyncClient();
                     WireUpEvents();
-                    this.ClientState = _lyncClient.State;
+                    this.ClientState = (LyncClientState)_lyncClient.State;
                     this.ControllerState = LyncControllerState.lcnsInitialised;
                 }
             }
@@ -157,7 +157,7 @@ namespace Elyza2013
             {
                 if (_lyncClient != null)
                 {
-                    ClientState = _lyncClient.State;
+                    ClientState = (LyncClientState)_lyncClient.State;
                 }
             }
             catch (Exception)
@@ -228,7 +228,7 @@ namespace Elyza2013
 
         public void LyncClient_StateChanged(object sender, ClientStateChangedEventArgs a)
         {
-            ClientState = a.NewState;
+            ClientState = (LyncClientState)a.NewState;
             switch (a.NewState)
             {
                 case Microsoft.Lync.Model.ClientState.SignedIn:
