@@ -77,6 +77,7 @@ namespace Elyza2013
             }
         }
 
+        // LyncController hands in the IM lower-case and single-spaced, its commas, question and exclamation marks made full stops.
         public string respond(string input)
         {
             foreach (string sentence in input.Split('.'))
