@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Elyza2013.Tests
 {
-    // Jobs 1 and 2: connect to the Lync client and follow it.
+    // Connecting to the Lync client and following it.
     public class ClientTests
     {
         [Fact]

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Elyza2013.Tests
 {
-    // Jobs 3, 4, 6, 7 and 8: incoming conversations, federation, ELIZA's answers and the end of a conversation.
+    // Incoming conversations, federation, ELIZA's answers and the end of a conversation.
     public class ConversationTests
     {
         [Fact]

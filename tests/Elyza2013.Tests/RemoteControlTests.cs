@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Elyza2013.Tests
 {
-    // Job 5: remote control by IM.
+    // Remote control by IM.
     public class RemoteControlTests
     {
         [Fact]
