@@ -9,9 +9,9 @@ namespace Elyza2013
     /// <summary>
     /// Interaction logic for HelpAbout.xaml
     /// </summary>
-    public partial class Window2 : Window
+    public partial class HelpAbout : Window
     {
-        public Window2()
+        public HelpAbout()
             {
             InitializeComponent();
             string x = System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString();

@@ -442,7 +442,7 @@ namespace Elyza2013
 
         private void mnuHelpAbout_Click(object sender, RoutedEventArgs e)
         {
-            Window2 aboutWindow = new Window2();
+            HelpAbout aboutWindow = new HelpAbout();
             aboutWindow.Owner = this;
             aboutWindow.ShowDialog();
         }
