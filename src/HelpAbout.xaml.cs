@@ -14,8 +14,7 @@ namespace Elyza2013
         public HelpAbout()
             {
             InitializeComponent();
-            string x = System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString();
-            textBlock1.Inlines.Add(new Run("Version " + x));
+            textBlock1.Inlines.Add(new Run("Version " + System.Reflection.Assembly.GetCallingAssembly().GetName().Version.ToString()));
             }
 
 

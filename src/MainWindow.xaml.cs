@@ -118,8 +118,7 @@ namespace Elyza2013
                         //get the hWnd for the existing app
                         hWnd = p.MainWindowHandle;
                         SetForegroundWindow(hWnd);
-                        bool ret2 = ShowWindow(hWnd, SW_RESTORE);
-                        if (!ret2)
+                        if (!ShowWindow(hWnd, SW_RESTORE))
                         {
                             CustomDlgBox wc1 = new CustomDlgBox("Another instance of Elyza 2013", "is already running", "Warn");
                             wc1.Owner = Application.Current.MainWindow;
@@ -361,8 +360,7 @@ namespace Elyza2013
             try
             {
                 System.Drawing.FontConverter fc = new System.Drawing.FontConverter();
-                System.Drawing.Font fon = fc.ConvertFromString(Properties.Settings.Default.ElizaFont) as System.Drawing.Font;
-                myFontDialog.Font = fon;
+                myFontDialog.Font = fc.ConvertFromString(Properties.Settings.Default.ElizaFont) as System.Drawing.Font;
                 myFontDialog.Color = System.Drawing.Color.FromName(Properties.Settings.Default.ElizaFontColour);
             }
             catch
@@ -374,10 +372,7 @@ namespace Elyza2013
             {
                 try
                 {
-                    string fontString;
-                    fontString = converter.ConvertToString(myFontDialog.Font);
-
-                    Properties.Settings.Default.ElizaFont = fontString;
+                    Properties.Settings.Default.ElizaFont = converter.ConvertToString(myFontDialog.Font);
 
                     // it will pad the value with "Color [" & "]" so we use this trick to remove only what we need and not some other letter/value by mistake
                     string colour = myFontDialog.Color.ToString();

@@ -397,7 +397,6 @@ namespace Elyza2013
                 {
                     sThem = sThem.Replace("sip:", "");
                 }
-                System.Collections.Generic.IDictionary<Microsoft.Lync.Model.Conversation.InstantMessageContentType, string> headersDictionary = e.Contents;
                 string value;
                 bool isHTML = false;
                 if (e.Contents.TryGetValue(InstantMessageContentType.Html, out value))
@@ -930,10 +929,9 @@ namespace Elyza2013
 
         private void StartConversationCallback(IAsyncResult ar)
         {
-            Microsoft.Lync.Model.Extensibility.ConversationWindow cw = null;
             if (ar.IsCompleted)
             {
-                cw = ((Microsoft.Lync.Model.Extensibility.Automation)ar.AsyncState)
+                ((Microsoft.Lync.Model.Extensibility.Automation)ar.AsyncState)
                             .EndStartConversation(ar);
             }
         }
